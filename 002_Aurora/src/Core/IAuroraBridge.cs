@@ -1,0 +1,7 @@
+namespace Aurora.Core
+{
+    public interface IAuroraBridge
+    {
+        string GetVar(string path);
+    }
+}
