@@ -43,4 +43,18 @@ namespace Aurora.Host
         IntPtr data);
 
     public delegate void AuroraStartProgress();
+
+    public delegate void WriteAuroraError([MarshalAs(UnmanagedType.LPWStr)] string reportedError);
+
+    public delegate void WriteAuroraLogCom(int level, [MarshalAs(UnmanagedType.LPWStr)] string log);
+
+    public delegate void WriteAuroraLogLine(int level, string logLine, int fileType, string file);
+
+    public delegate void AuroraXmlParse([MarshalAs(UnmanagedType.LPWStr)] string xml);
+
+    public delegate void AuroraXmlVars(string xml);
+
+    public delegate void AuroraXmlOutput(string xml);
+
+    public delegate string AuroraExecuteVars(string path);
 }

@@ -171,7 +171,10 @@ namespace Aurora.Host
             var alive = true;
             try
             {
-                Process.GetProcessById(_parentProcessId);
+                // Mono keeps the handle of a process it has opened, so only HasExited tells
+                // that the parent is gone.
+                using (var parent = Process.GetProcessById(_parentProcessId))
+                    alive = !parent.HasExited;
             }
             catch
             {
