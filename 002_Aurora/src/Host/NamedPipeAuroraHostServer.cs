@@ -45,19 +45,19 @@ namespace Aurora.Host
         public void Run()
         {
             AppendPipeTrace(string.Format(CultureInfo.InvariantCulture, "server.run.begin\tendpoint={0}\tparentPid={1}", ServerId ?? string.Empty, ParentProcessId));
-            // Both pipes allow a single instance in message mode, yet the framing is one JSON
-            // envelope per line through StreamReader and StreamWriter.
+            // Both pipes allow a single instance in byte mode; the framing is one JSON envelope
+            // per line through StreamReader and StreamWriter.
             _commandPipe = new NamedPipeServerStream(
                 AuroraPipeNames.GetCommandPipeName(ServerId),
                 PipeDirection.In,
                 1,
-                PipeTransmissionMode.Message,
+                PipeTransmissionMode.Byte,
                 PipeOptions.None);
             _eventPipe = new NamedPipeServerStream(
                 AuroraPipeNames.GetEventPipeName(ServerId),
                 PipeDirection.Out,
                 1,
-                PipeTransmissionMode.Message,
+                PipeTransmissionMode.Byte,
                 PipeOptions.None);
 
             // Connection order is fixed: the parent must open the command pipe before the event
