@@ -5,6 +5,7 @@ namespace Aurora.Plugins.DataQualityInspector
     /// </summary>
     public enum DataQualityInspectionMode
     {
+        Unknown,
         QuickScan,
         FullAudit,
         BeforeRunCheck
