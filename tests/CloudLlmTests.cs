@@ -5,6 +5,7 @@ using Xunit;
 namespace Aurora.Tests
 {
     /// <summary>CloudLLMInference through PluginHost against the LLM stand-in server.</summary>
+    [Collection("LLM stand-in")]
     public class CloudLlmTests
     {
         private const string Block = "*Q5 *SNG: How satisfied are you?\n1: Very dissatisfied\n2: Dissatisfied\n3: Neutral\n4: Satisfied\n5: Very satisfied\n9: Hard to say";

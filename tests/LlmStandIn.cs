@@ -3,16 +3,22 @@ using System.Diagnostics;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using Xunit;
 
 namespace Aurora.Tests
 {
-    /// <summary>One LLM stand-in server for the whole test run, on a free port of this machine.</summary>
-    internal static class LlmStandIn
+    [CollectionDefinition("LLM stand-in")]
+    public sealed class LlmStandInCollection : ICollectionFixture<LlmStandIn>
+    {
+    }
+
+    /// <summary>One LLM stand-in server for the tests of its collection, on a free port of this machine.</summary>
+    public sealed class LlmStandIn : IDisposable
     {
         public const string ApiKey = "stand-in-key";
-        private static readonly Lazy<int> LazyPort = new Lazy<int>(Start);
+        private static Process _server;
 
-        public static int Port => LazyPort.Value;
+        public static int Port { get; private set; }
 
         public static string Url => "http://127.0.0.1:" + Port;
 
@@ -25,17 +31,17 @@ namespace Aurora.Tests
             return port;
         }
 
-        private static int Start()
+        public LlmStandIn()
         {
             int port = FreePort();
-            var server = Process.Start(Processes.Mono("LlmServer.exe", port + " --key " + ApiKey + " --ollama-model llama3.2"));
-            AppDomain.CurrentDomain.ProcessExit += (sender, e) => { try { server.Kill(); } catch { } };
+            _server = Process.Start(Processes.Mono("LlmServer.exe", port + " --key " + ApiKey + " --ollama-model llama3.2"));
             for (int attempt = 0; attempt < 100; attempt++)
             {
                 try
                 {
                     using (var client = new TcpClient("127.0.0.1", port))
-                        return port;
+                        Port = port;
+                    return;
                 }
                 catch (SocketException)
                 {
@@ -43,6 +49,12 @@ namespace Aurora.Tests
                 }
             }
             throw new InvalidOperationException("The LLM stand-in server did not start.");
+        }
+
+        public void Dispose()
+        {
+            _server.Kill();
+            _server.WaitForExit();
         }
     }
 }
