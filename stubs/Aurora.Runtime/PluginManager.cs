@@ -31,7 +31,7 @@ namespace Aurora.Runtime.PluginManager
                     continue;
                 }
 
-                foreach (Type type in types.Where(type => typeof(IPlugin).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract))
+                foreach (Type type in types.Where(IsPluginType))
                 {
                     var plugin = (IPlugin)Activator.CreateInstance(type);
                     if (!_plugins.ContainsKey(plugin.InternalName))
@@ -41,6 +41,19 @@ namespace Aurora.Runtime.PluginManager
         }
 
         public static PluginManager Instance => LazyInstance.Value;
+
+        /// <summary>A type whose own dependencies cannot load here (a WPF control, say) is no plug-in.</summary>
+        private static bool IsPluginType(Type type)
+        {
+            try
+            {
+                return typeof(IPlugin).IsAssignableFrom(type) && type.IsClass && !type.IsAbstract;
+            }
+            catch (TypeLoadException)
+            {
+                return false;
+            }
+        }
 
         public List<string> getPluginList()
         {

@@ -1,6 +1,3 @@
-using Aurora.Core.diag;
-using Aurora.Platform.std;
-using Aurora.Platform.util;
 using Aurora.Runtime;
 using SpssLib.DataReader;
 using System;

@@ -8,20 +8,6 @@ using System.Text;
 using System.Web.Script.Serialization;
 using System.Windows.Forms;
 using System.Xml.Serialization;
-using Aurora.Core.Navigation;
-using Aurora.Core.UI.Controls;
-using Aurora.Runtime.Data;
-using Aurora.Runtime.Exceptions;
-using Aurora.Runtime.Security.Cryptography;
-using Aurora.Runtime.Service;
-using Aurora.Runtime.Models;
-using Aurora.Core.Configuration;
-using Aurora.Runtime.Helpers;
-using Aurora.Runtime.Interfaces;
-using Aurora.Runtime.Model;
-using Aurora.Runtime.Navigation;
-using Aurora.Core.UI;
-using Aurora.Runtime.UI.Controls;
 
 namespace SPSSConnector
 {

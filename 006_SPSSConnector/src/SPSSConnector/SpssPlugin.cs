@@ -219,7 +219,7 @@ namespace SPSSConnector
                     connector.saveXML(xmlFileName);
                 }
 
-                connector.saveDAT(savFileName, datFileName, null);
+                connector.saveDAT(savFileName, datFileName, (IProgress<int>)null);
                 // A rebuild that leaves a zero-length or missing DAT is reported as an error
                 // rather than OK.
                 if (!HasData(expectedDatFileName))

@@ -1,0 +1,150 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Web.Script.Serialization;
+using Aurora.Runtime.PluginManager;
+using SpssLib.DataReader;
+using SpssLib.SpssDataset;
+using SPSSConnector;
+using Xunit;
+
+namespace Aurora.Tests
+{
+    /// <summary>The SPSS connector's headless actions on real .sav files made by pspp (tests/data/survey.sps).</summary>
+    public class SpssConnectorTests
+    {
+        private static readonly JavaScriptSerializer Json = new JavaScriptSerializer();
+
+        internal static string Data(string name) => Path.Combine(Processes.BaseDirectory, "data", name);
+
+        private static List<string> Call(string action, params string[] pars)
+        {
+            return PluginManager.Instance.PerformPluginAction("SPSSConnector", action, pars);
+        }
+
+        /// <summary>A folder with the SAV and the connector's XML and VAR for it, written by the connector itself.</summary>
+        internal static string Project(string savName = "survey.sav")
+        {
+            string directory = Processes.NewTempDirectory();
+            string sav = Path.Combine(directory, "survey.sav");
+            File.Copy(Data(savName), sav);
+            var connector = new SPSSConnectorClass { savName = "survey.sav" };
+            using (var reader = new SpssReader(File.OpenRead(sav)))
+            {
+                foreach (Variable variable in reader.Variables)
+                {
+                    connector.varsAT.Add(new varAT(variable, variable.Name != "id"));
+                    var definition = new defAT { id = variable.Name, label = variable.Label, type = variable.Type == DataType.Text ? "TEXT" : "SNG", enabled = variable.Name != "id" };
+                    definition.varsIdAT.Add(variable.Name);
+                    connector.defsAT.Add(definition);
+                }
+            }
+            connector.savDate = connector.extractSPSSSavDate(sav);
+            connector.savFingerprint = connector.buildSAVFingerprint(sav);
+            connector.setColumns();
+            connector.saveXML(Path.Combine(directory, "survey.xml"));
+            connector.saveVAR(Path.Combine(directory, "survey.var"), true);
+            return directory;
+        }
+
+        [Theory]
+        [InlineData("survey.sav")]
+        [InlineData("survey_plain.sav")]
+        public void ReaderReadsCompressedAndUncompressedFiles(string savName)
+        {
+            using (var reader = new SpssReader(File.OpenRead(Data(savName))))
+            {
+                var names = reader.Variables.Select(v => v.Name).ToList();
+                Assert.Equal(new[] { "id", "gender", "age_group", "q5_1", "q5_2", "q5_3", "comment", "satisfaction_overall" }, names);
+                Variable age = reader.Variables[2], comment = reader.Variables[6], overall = reader.Variables[7];
+                Assert.Equal("Age group", age.Label);
+                Assert.Equal("Refused", age.ValueLabels[9]);
+                Assert.Equal(MissingValueType.OneDiscreteMissingValue, age.MissingValueType);
+                Assert.Equal(9, age.MissingValues[0]);
+                Assert.Equal(DataType.Text, comment.Type);
+                Assert.Equal(FormatType.A, comment.WriteFormat.FormatType);
+                Assert.Equal(20, comment.WriteFormat.FieldWidth);
+                Assert.Equal(2, overall.WriteFormat.DecimalPlaces);
+                Assert.Equal(7, overall.Index);
+
+                var records = reader.Records.ToList();
+                Assert.Equal(6, records.Count);
+                // The width is 20 bytes of UTF-8, so pspp cut the longer comment.
+                Assert.Equal("Bardzo długi koment", records[3].GetValue(comment));
+                Assert.Equal("Żółw wolny", records[1].GetValue(comment));
+                Assert.Equal(3.25, records[1].GetValue(overall));
+                Assert.Null(records[4].GetValue(overall));
+                Assert.Equal(9.0, records[3].GetValue(age));
+            }
+        }
+
+        [Fact]
+        public void BuildSavValueProfileCountsTheUsedVariables()
+        {
+            string directory = Project();
+            // File.Exists does not follow MONO_IOMAP's case mapping, so the XML is named as written.
+            var reply = Call("buildSavValueProfile", Path.Combine(directory, "survey.var"), Path.Combine(directory, "survey.xml"));
+            Assert.True(reply[0] == "OK", string.Join("|", reply));
+            var profile = Json.Deserialize<Dictionary<string, object>>(reply[1]);
+            Assert.Equal(6, profile["RowCount"]);
+            var variables = ((System.Collections.ArrayList)profile["Variables"]).Cast<Dictionary<string, object>>().ToList();
+            Assert.DoesNotContain(variables, v => (string)v["Name"] == "ID");
+            var q53 = variables.Single(v => string.Equals((string)v["Name"], "q5_3", StringComparison.OrdinalIgnoreCase));
+            var observed = (Dictionary<string, object>)q53["ObservedValues"];
+            Assert.Equal(1, observed["3"]);
+            Assert.Equal(1, observed["9"]);
+            Assert.Equal("Hard to say", ((Dictionary<string, object>)q53["ValueLabels"])["9"]);
+            Assert.Contains("9", ((System.Collections.ArrayList)q53["MissingValues"]).Cast<string>());
+
+            Assert.Equal("ERR", Call("buildSavValueProfile")[0]);
+        }
+
+        [Fact]
+        public void EnsureDatBuildsKeepsAndRebuildsTheDat()
+        {
+            string directory = Project();
+            string var = Path.Combine(directory, "survey.var"), dat = Path.Combine(directory, "survey.dat");
+
+            var built = Call("ensureDAT", var, dat);
+            Assert.Equal("OK", built[0]);
+            Assert.Equal(dat, built[1]);
+            var rows = File.ReadAllLines(dat);
+            Assert.Equal(6, rows.Length);
+            Assert.Equal(rows[0].Length, rows[5].Length);
+
+            Assert.Equal(new[] { "OK", dat, "current" }, Call("ensureDAT", var, dat));
+
+            File.Copy(Data("survey_plain.sav"), Path.Combine(directory, "survey.sav"), true);
+            File.SetLastWriteTimeUtc(Path.Combine(directory, "survey.sav"), DateTime.UtcNow.AddMinutes(1));
+            var rebuilt = Call("ensureDAT", var, dat);
+            Assert.Equal("OK", rebuilt[0]);
+            Assert.NotEqual("current", rebuilt.ElementAtOrDefault(2));
+        }
+
+        [Fact]
+        public void EnsureDatNeedsBothPathsAndTheSav()
+        {
+            Assert.Equal(new[] { "ERR", "ensureDAT requires VAR and DAT paths." }, Call("ensureDAT", "only.var"));
+
+            string directory = Project();
+            File.Delete(Path.Combine(directory, "survey.sav"));
+            var missing = Call("ensureDAT", Path.Combine(directory, "survey.var"), Path.Combine(directory, "survey.dat"));
+            Assert.Equal("ERR", missing[0]);
+            Assert.StartsWith("SAV file not found: ", missing[1]);
+        }
+
+        [Fact]
+        public void ProcessVarParsesVarTextAgainstTheConnectorXml()
+        {
+            string directory = Project();
+            string var = Path.Combine(directory, "survey.var");
+            var reply = Call("processVAR", var, File.ReadAllText(var));
+            Assert.Equal(var, reply[0]);
+            // Each SPSS reference becomes the variable's DAT columns.
+            Assert.Contains("*q5_1 3L1 3L1: Satisfaction: price", reply[1]);
+            Assert.Contains("*satisfaction_overall 26L7.2 26L7.2: ", reply[1]);
+            Assert.Empty(Call("processVAR", var));
+        }
+    }
+}
