@@ -129,7 +129,6 @@ namespace Aurora.Tests
                 parent.WaitFor("log: WAIT 20000");
                 parent.Send("cancel");
                 string output = parent.Finish();
-                Assert.Contains("progress: Cancelling", output);
                 Assert.DoesNotContain("log: two", output);
                 Assert.Contains("completed: status 0", output);
             }

@@ -62,6 +62,7 @@ namespace Aurora.Tests
                 Assert.Equal("Refused", age.ValueLabels[9]);
                 Assert.Equal(MissingValueType.OneDiscreteMissingValue, age.MissingValueType);
                 Assert.Equal(9, age.MissingValues[0]);
+                Assert.Equal("Comment", comment.Label);
                 Assert.Equal(DataType.Text, comment.Type);
                 Assert.Equal(FormatType.A, comment.WriteFormat.FormatType);
                 Assert.Equal(20, comment.WriteFormat.FieldWidth);
@@ -143,7 +144,7 @@ namespace Aurora.Tests
             Assert.Equal(var, reply[0]);
             // Each SPSS reference becomes the variable's DAT columns.
             Assert.Contains("*q5_1 3L1 3L1: Satisfaction: price", reply[1]);
-            Assert.Contains("*satisfaction_overall 26L7.2 26L7.2: ", reply[1]);
+            Assert.Contains("*satisfaction_overall 26L7.2 26L7.2: Overall satisfaction (mean)", reply[1]);
             Assert.Empty(Call("processVAR", var));
         }
     }

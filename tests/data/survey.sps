@@ -11,8 +11,8 @@ BEGIN DATA.
 6 2 1 3 3 3 "" 5
 END DATA.
 VARIABLE LABELS id 'Respondent id' gender 'Gender' age_group 'Age group'
-  q5_1 'Satisfaction: price' q5_2 'Satisfaction: quality' q5_3 'Satisfaction: service'
-  comment 'Comment' satisfaction_overall 'Overall satisfaction (mean)'.
+  q5_1 'Satisfaction: price' q5_2 'Satisfaction: quality' q5_3 'Satisfaction: service'.
+VARIABLE LABELS comment 'Comment' /satisfaction_overall 'Overall satisfaction (mean)'.
 VALUE LABELS gender 1 'Male' 2 'Female'
   /age_group 1 '18-29' 2 '30-49' 3 '50+' 9 'Refused'
   /q5_1 q5_2 q5_3 1 'Very dissatisfied' 2 'Dissatisfied' 3 'Neutral' 4 'Satisfied' 5 'Very satisfied' 9 'Hard to say'.
