@@ -103,6 +103,30 @@ namespace Aurora.Tests
             _form.Invoke((Action)(() => ((Button)FieldOf(_form, buttonField)).PerformClick()));
         }
 
+        /// <summary>Presses a button that opens a file dialog, then picks the file in that dialog.</summary>
+        public void ChooseFile(string buttonField, string path)
+        {
+            _form.BeginInvoke((Action)(() => ((Button)FieldOf(_form, buttonField)).PerformClick()));
+            WaitUntil(f => Application.OpenForms.Cast<Form>().Any(open => open.GetType().Name == "DialogForm"), "the file dialog");
+            _form.Invoke((Action)(() =>
+            {
+                Form dialog = Application.OpenForms.Cast<Form>().First(open => open.GetType().Name == "DialogForm");
+                List<Control> controls = Descendants(dialog).ToList();
+                controls.OfType<ComboBox>().First(box => box.Visible && box.DropDownStyle == ComboBoxStyle.DropDown).Text = path;
+                controls.OfType<Button>().First(button => button.Text == "Open").PerformClick();
+            }));
+        }
+
+        private static IEnumerable<Control> Descendants(Control parent)
+        {
+            foreach (Control child in parent.Controls)
+            {
+                yield return child;
+                foreach (Control grandChild in Descendants(child))
+                    yield return grandChild;
+            }
+        }
+
         /// <summary>Raises the tree's CommandReceived as an aurora-spss:// navigation would.</summary>
         public void Command(string command, string nodeId, bool ctrl = false, bool shift = false)
         {

@@ -106,6 +106,21 @@ namespace Aurora.Tests
                 form.Command("select", "id");
                 form.Click("_treeUncheckSelectedButton");
 
+                // Labels from an SPSS syntax file replace the file's own.
+                string syntax = Path.Combine(Path.GetDirectoryName(sav), "labels.sps");
+                File.WriteAllText(syntax, "VARIABLE LABELS gender 'Respondent gender'.\nVALUE LABELS gender 1 'Man' 2 'Woman'.\n");
+                form.ChooseFile("_applySpsLabelsButton", syntax);
+                object gender = Nodes(form).Single(node => (string)Prop(node, "Id") == "gender");
+                form.WaitUntil(f => (string)Prop(gender, "LabelText") == "Respondent gender", "the syntax labels");
+                Assert.Equal("Man", ((SpssLib.SpssDataset.Variable)Prop(gender, "Variable")).ValueLabels[1]);
+
+                var console = new StringWriter();
+                TextWriter saved = Console.Out;
+                Console.SetOut(console);
+                form.Click("_helpButton");
+                Console.SetOut(saved);
+                Assert.Equal("SPSS connector guide requested.", console.ToString().Trim());
+
                 form.Click("_acceptButton");
                 List<string> results = form.WaitClosed();
                 string directory = Path.GetDirectoryName(sav);
@@ -114,6 +129,7 @@ namespace Aurora.Tests
                 Assert.Equal(Path.Combine(directory, "survey.job"), results[2].Replace('\\', '/'));
                 string var = File.ReadAllText(Path.Combine(directory, "survey.var"));
                 Assert.Contains("*q5_1 [SPSS:q5_1]: Satisfaction: price", var);
+                Assert.Contains("*gender [SPSS:gender]: Respondent gender\n1: Man\n2: Woman", var.Replace("\r\n", "\n"));
                 Assert.True(var.Contains("*comment *TEXT [SPSS:comment]: Comment"), var);
                 Assert.DoesNotContain("[SPSS:id]", var);
                 Assert.DoesNotContain("TOP2BOX", var);
@@ -121,6 +137,26 @@ namespace Aurora.Tests
                 Assert.True(File.Exists(Path.Combine(directory, "survey.xml")));
                 Assert.Equal(6, File.ReadAllLines(Path.Combine(directory, "survey.dat")).Length);
             }
+        }
+
+        [Fact]
+        public void AutoGroupJoinsTheBatteryAndQuitWritesNothing()
+        {
+            string sav = Sav("NoSuchProvider");
+            using (var form = OpenLoaded(sav))
+            {
+                form.Click("_autoGroupMultiButton");
+                form.WaitUntil(f => !(bool)FormDriver.FieldOf(f, "_isAutoGrouping"), "auto-grouping");
+                object group = Nodes(form).Single(node => (bool)Prop(node, "HasChildren"));
+                Assert.Equal(new[] { "q5_1", "q5_2", "q5_3" }, ((IEnumerable)Prop(group, "Children")).Cast<object>().Select(child => (string)Prop(child, "Id")));
+                form.Click("_treeCollapseAllButton");
+                Assert.False((bool)Prop(group, "Expanded"));
+
+                form.Click("_quitButton");
+                Assert.Empty(form.WaitClosed());
+            }
+
+            Assert.Equal(new[] { "survey.sav" }, Directory.GetFiles(Path.GetDirectoryName(sav)).Select(Path.GetFileName));
         }
 
         [Fact]
