@@ -137,9 +137,9 @@ namespace Aurora.Tests
         [Fact]
         public void PauseHoldsTheJobUntilResumed()
         {
-            using (var parent = new Parent("pipes", "execute", "PRINT one\nWAIT 1000\nPRINT two\n"))
+            using (var parent = new Parent("pipes", "execute", "PRINT one\nWAIT 3000\nPRINT two\n"))
             {
-                parent.WaitFor("log: WAIT 1000");
+                parent.WaitFor("log: WAIT 3000");
                 parent.Send("pause");
                 parent.WaitFor("log: Paused");
                 Thread.Sleep(2000);
