@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Aurora.Runtime.PluginManager;
@@ -11,9 +10,6 @@ namespace SPSSConnector
 {
     public sealed partial class Form1
     {
-        // The VAR and JOB writers use code page 1250, so the rewritten files keep it.
-        private static readonly Encoding AutoTuneTextEncoding = Encoding.GetEncoding(1250);
-
         private List<AutoTuneVarBlock> _autoTuneVarBlocks = new List<AutoTuneVarBlock>();
         private Dictionary<int, AutoTuneVarDecision> _autoTuneAcceptedDecisions = new Dictionary<int, AutoTuneVarDecision>();
 
@@ -26,7 +22,7 @@ namespace SPSSConnector
         /// </summary>
         private async Task AutoTuneGeneratedVarFileAsync(string varPath)
         {
-            string text = File.ReadAllText(varPath, AutoTuneTextEncoding);
+            string text = File.ReadAllText(varPath, SPSSConnectorClass.LegacyTextEncoding);
             string newLine = GetAutoTuneSourceNewLine(text);
             List<AutoTuneVarBlock> blocks = ParseAutoTuneVarBlocks(text);
             var accepted = new Dictionary<int, AutoTuneVarDecision>();
@@ -42,7 +38,7 @@ namespace SPSSConnector
 
                 if (block.HasCafeteriaAlias)
                 {
-                    int source = blocks.FindIndex(other => string.Equals(other.Name, block.ClassifierLines[0], StringComparison.OrdinalIgnoreCase));
+                    int source = FindAutoTuneAliasSource(blocks, block);
                     if (source >= 0 && accepted.ContainsKey(source))
                     {
                         accepted[index] = accepted[source];
@@ -80,7 +76,7 @@ namespace SPSSConnector
                 }
             }
 
-            File.WriteAllText(varPath, JoinAutoTuneLines(lines, text, newLine), AutoTuneTextEncoding);
+            File.WriteAllText(varPath, JoinAutoTuneLines(lines, text, newLine), SPSSConnectorClass.LegacyTextEncoding);
             _autoTuneVarBlocks = blocks;
             _autoTuneAcceptedDecisions = accepted;
         }
@@ -97,9 +93,9 @@ namespace SPSSConnector
                 return;
             }
 
-            string varText = File.ReadAllText(varPath, AutoTuneTextEncoding);
+            string varText = File.ReadAllText(varPath, SPSSConnectorClass.LegacyTextEncoding);
             List<string> varLines = SplitAutoTuneLines(varText);
-            string jobText = File.ReadAllText(jobPath, AutoTuneTextEncoding);
+            string jobText = File.ReadAllText(jobPath, SPSSConnectorClass.LegacyTextEncoding);
             List<string> jobLines = SplitAutoTuneLines(jobText);
 
             foreach (KeyValuePair<int, List<string>> aggregate in aggregates.OrderByDescending(item => item.Key))
@@ -124,8 +120,8 @@ namespace SPSSConnector
                 }
             }
 
-            File.WriteAllText(varPath, JoinAutoTuneLines(varLines, varText, GetAutoTuneSourceNewLine(varText)), AutoTuneTextEncoding);
-            File.WriteAllText(jobPath, JoinAutoTuneLines(jobLines, jobText, GetAutoTuneSourceNewLine(jobText)), AutoTuneTextEncoding);
+            File.WriteAllText(varPath, JoinAutoTuneLines(varLines, varText, GetAutoTuneSourceNewLine(varText)), SPSSConnectorClass.LegacyTextEncoding);
+            File.WriteAllText(jobPath, JoinAutoTuneLines(jobLines, jobText, GetAutoTuneSourceNewLine(jobText)), SPSSConnectorClass.LegacyTextEncoding);
         }
 
         /// <summary>
@@ -166,10 +162,9 @@ namespace SPSSConnector
                         answer.Text = CleanHeadlessAutoTuneAnswerLabel(answer.Text);
                         block.Answers.Add(answer);
                     }
-                    else if (TryParseHeadlessAutoTuneAlias(line, out string alias))
+                    else if (TryParseHeadlessAutoTuneAlias(line, out _))
                     {
                         block.HasCafeteriaAlias = true;
-                        block.ClassifierLines = new List<string> { alias };
                     }
                     else if (Regex.IsMatch(line, @"^\s*-?\d+\s*-\s*-?\d+\s*:"))
                     {
@@ -181,10 +176,10 @@ namespace SPSSConnector
             // An alias block takes the answer codes of the block it names.
             foreach (AutoTuneVarBlock block in blocks.Where(item => item.HasCafeteriaAlias))
             {
-                AutoTuneVarBlock source = blocks.FirstOrDefault(other => string.Equals(other.Name, block.ClassifierLines[0], StringComparison.OrdinalIgnoreCase));
-                if (source != null)
+                int source = FindAutoTuneAliasSource(blocks, block);
+                if (source >= 0)
                 {
-                    block.Answers = source.Answers;
+                    block.Answers = blocks[source].Answers;
                 }
             }
 
@@ -229,6 +224,22 @@ namespace SPSSConnector
             }
 
             return blocks;
+        }
+
+        /// <summary>
+        /// The index of the block that an alias block's "=ID" line names, or -1.
+        /// </summary>
+        private static int FindAutoTuneAliasSource(List<AutoTuneVarBlock> blocks, AutoTuneVarBlock block)
+        {
+            foreach (string line in block.Lines)
+            {
+                if (TryParseHeadlessAutoTuneAlias(line, out string alias))
+                {
+                    return blocks.FindIndex(other => string.Equals(other.Name, alias, StringComparison.OrdinalIgnoreCase));
+                }
+            }
+
+            return -1;
         }
 
         private static List<string> SplitAutoTuneLines(string text)

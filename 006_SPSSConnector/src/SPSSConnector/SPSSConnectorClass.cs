@@ -22,7 +22,7 @@ namespace SPSSConnector
         [XmlIgnore]
         public bool addGroupTableForBlockQuestionsToJob = false;
 
-        private static readonly Encoding LegacyTextEncoding = Encoding.GetEncoding(1250);
+        internal static readonly Encoding LegacyTextEncoding = Encoding.GetEncoding(1250);
         private const string FoldedJobLineMarker = "[FOLDED]";
 
         private sealed class JobBlockCandidate
