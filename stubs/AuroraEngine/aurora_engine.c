@@ -182,17 +182,15 @@ static void run_line(User *u, char *line, Text *tables)
     if (*arg) *arg++ = 0;
     char message[1200];
 
-    if (u->validate) {
-        if (!known_command(cmd, arg)) {
-            snprintf(message, sizeof message, "Unknown or incomplete command: %s", cmd);
-            raise_error(u, message);
-        }
-        return;
-    }
     if (!known_command(cmd, arg)) {
         snprintf(message, sizeof message, "Unknown or incomplete command: %s", cmd);
         raise_error(u, message);
-    } else if (!strcmp(cmd, "LOG")) {
+        return;
+    }
+    if (u->validate)
+        return;
+
+    if (!strcmp(cmd, "LOG")) {
         char *text = arg;
         int level = (int)strtol(arg, &text, 10);
         log_com(u, level, *text == ' ' ? text + 1 : text);
