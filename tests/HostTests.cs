@@ -60,7 +60,7 @@ namespace Aurora.Tests
             }
         }
 
-        private const string FullJob = "LOG 1 starting\nPRINT printed text\nARG 0\nVAR $DIR/v.txt\nTABLE sales 1 2 3 4\nTABLE cost 10 20\n";
+        private const string FullJob = "LOG 1 starting\nPRINT printed text\nARG 0\nVAR $DIR/v.txt\nTABLE sales 1 2 3 4\nTABLE cost 10 20\nTABLE prec 100000.4 100000.4 100000.4\n";
 
         [Theory]
         [InlineData("pipes")]
@@ -81,6 +81,7 @@ namespace Aurora.Tests
                 Assert.Contains("= weights 1 2 3", output);
                 Assert.Contains("table: <TABLE NAME=\"sales\" COUNT=\"4\" SUM=\"10\" MEAN=\"2.5\" MIN=\"1\" MAX=\"4\"/>", output);
                 Assert.Contains("table: <TABLE NAME=\"cost\" COUNT=\"2\" SUM=\"30\" MEAN=\"15\" MIN=\"10\" MAX=\"20\"/>", output);
+                Assert.Contains("SUM=\"300001.2\"", output);
                 Assert.Contains("completed: status 1", output);
                 if (transport == "pipes")
                     Assert.Contains("host exited: True", output);
@@ -92,7 +93,11 @@ namespace Aurora.Tests
         {
             using (var good = new Parent("pipes", "validate", FullJob))
             using (var bad = new Parent("pipes", "validate", "LOG 1 a\nBOGUS x\nPRINT y\n"))
+            using (var remoting = new Parent("remoting", "validate", FullJob))
             {
+                // The remoting host ends as soon as the validation has, which the parent survives.
+                Assert.Contains("completed: status", remoting.Finish());
+
                 string output = good.Finish();
                 Assert.Contains("log: ARG 0", output);
                 Assert.DoesNotContain("argument requested", output);
@@ -122,11 +127,24 @@ namespace Aurora.Tests
         }
 
         [Fact]
-        public void CancelEndsTheRunningJob()
+        public void AShortJobEndsWithoutWaitingOutTheTableTimeout()
         {
-            using (var parent = new Parent("pipes", "execute", "PRINT one\nWAIT 20000\nPRINT two\nTABLE t 1\n"))
+            using (var parent = new Parent("pipes", "execute", "LOG 1 x\n"))
             {
-                parent.WaitFor("log: WAIT 20000");
+                var watch = Stopwatch.StartNew();
+                Assert.Contains("completed: status 1", parent.Finish());
+                Assert.True(watch.ElapsedMilliseconds < 5000, watch.ElapsedMilliseconds + " ms");
+            }
+        }
+
+        [Theory]
+        [InlineData("pipes")]
+        [InlineData("remoting")]
+        public void CancelAtAnArgumentRequestEndsTheRun(string transport)
+        {
+            using (var parent = new Parent(transport, "execute", "PRINT one\nARG 0\nPRINT two\nTABLE t 1\n"))
+            {
+                parent.WaitFor("argument requested: 0");
                 parent.Send("cancel");
                 string output = parent.Finish();
                 Assert.DoesNotContain("log: two", output);

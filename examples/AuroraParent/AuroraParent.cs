@@ -2,7 +2,8 @@
 // prints what the host reports.
 //   mono AuroraParent.exe <pipes|remoting> <execute|validate> <jobFile>
 // Standard input: the lines "cancel", "pause" and "resume" act on the running job; any other line
-// answers the next argument request. A variable request is answered with the file the path names.
+// answers the next argument request, and an argument request after the input has ended cancels the
+// job. A variable request is answered with the file the path names.
 using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
@@ -71,6 +72,30 @@ namespace AuroraParent
                     Answers.Add(line);
                 }
             }
+
+            Answers.CompleteAdding();
+        }
+
+        /// <summary>Waits for the next answer line while the events go on being read; with the input ended, the job is cancelled.</summary>
+        private static void AnswerArgument(Action<string> answer)
+        {
+            ThreadPool.QueueUserWorkItem(_ =>
+            {
+                try
+                {
+                    if (Answers.TryTake(out string value, Timeout.Infinite))
+                        answer(value);
+                    else
+                    {
+                        Console.WriteLine("input ended: sending cancel");
+                        _control("cancel");
+                    }
+                }
+                catch (Exception)
+                {
+                    // The host has ended.
+                }
+            });
         }
 
         private static string ReadVariable(string path)
@@ -113,7 +138,7 @@ namespace AuroraParent
             send(AuroraPipeMessageKind.Command, validate ? AuroraPipeMessageType.Validate : AuroraPipeMessageType.Execute,
                 new AuroraHostExecuteCommand { JobData = jobData, JobName = jobName }, null);
 
-            bool wasRunning = false;
+            bool tablesReceived = false;
             string line;
             while ((line = reader.ReadLine()) != null)
             {
@@ -123,9 +148,9 @@ namespace AuroraParent
                     case AuroraPipeMessageType.ProgressChanged:
                         var progress = AuroraPipeMessageSerializer.DeserializePayload<AuroraHostProgressEvent>(message.PayloadJson);
                         Console.WriteLine("progress: {0} {1}/{2}", progress.ProgressStage, progress.ProgressPosition, progress.ProgressEnd);
-                        if (wasRunning && !progress.IsRunning)
+                        if (!progress.IsRunning && !tablesReceived)
                             send(AuroraPipeMessageKind.Command, AuroraPipeMessageType.SetTablesReceived, null, null);
-                        wasRunning |= progress.IsRunning;
+                        tablesReceived |= !progress.IsRunning;
                         break;
                     case AuroraPipeMessageType.LogsAvailable:
                         // The host lists the newest line first.
@@ -140,8 +165,8 @@ namespace AuroraParent
                     case AuroraPipeMessageType.ArgumentRequested:
                         int index = AuroraPipeMessageSerializer.DeserializePayload<AuroraHostArgumentRequestedEvent>(message.PayloadJson).ArgumentIndex;
                         Console.WriteLine("argument requested: " + index);
-                        send(AuroraPipeMessageKind.Command, AuroraPipeMessageType.SetArgumentValue,
-                            new AuroraHostSetArgumentValueCommand { Value = Answers.Take() }, null);
+                        AnswerArgument(value => send(AuroraPipeMessageKind.Command, AuroraPipeMessageType.SetArgumentValue,
+                            new AuroraHostSetArgumentValueCommand { Value = value }, null));
                         break;
                     case AuroraPipeMessageType.ResolveVarRequest:
                         string path = AuroraPipeMessageSerializer.DeserializePayload<AuroraHostResolveVarRequest>(message.PayloadJson).Path;
@@ -212,45 +237,50 @@ namespace AuroraParent
             else
                 proxy.Execute(jobData, jobName, false);
 
-            // The host ends once the job has ended, so the last state is read before the tables
-            // are acknowledged, and a host that is gone ends the run with the last status seen.
+            // The host ends once the job has ended, so in each round what it reported is read before
+            // whether the job still runs, and one more round follows the end before the tables are
+            // acknowledged; any failed call means the host is gone and ends the run with the last
+            // status seen.
             string lastProgress = null;
             int lastArgument = -1, tablesSeen = 0, status = -1;
+            bool ended = false;
             try
             {
                 while (true)
                 {
-                    proxy.WaitForActions(250);
-                    bool running = proxy.IsRunning;
-                    status = proxy.Status;
-                    string progress = string.Format("progress: {0} {1}/{2}", proxy.ProgressStage, proxy.ProgressPosition, proxy.ProgressEnd);
-                    if (progress != lastProgress)
-                        Console.WriteLine(lastProgress = progress);
                     foreach (string log in Enumerable.Reverse(proxy.Logs ?? new string[0]))
                         Console.WriteLine("log: " + log);
                     var errors = proxy.Errors;
                     foreach (string error in errors ?? new string[0])
                         Console.WriteLine("error: " + error);
+                    status = proxy.Status;
                     if (errors != null)
                         proxy.AcknowledgeError();
+                    string progress = string.Format("progress: {0} {1}/{2}", proxy.ProgressStage, proxy.ProgressPosition, proxy.ProgressEnd);
+                    if (progress != lastProgress)
+                        Console.WriteLine(lastProgress = progress);
                     int argument = proxy.ArgumentIndex;
                     if (argument >= 0 && argument != lastArgument)
                     {
                         Console.WriteLine("argument requested: " + argument);
-                        proxy.SetArgumentValue(Answers.Take());
+                        AnswerArgument(proxy.SetArgumentValue);
                     }
                     lastArgument = argument;
                     var tables = proxy.CalculatedXmlList;
                     PrintTables(tables.Skip(tablesSeen));
                     tablesSeen = tables.Count;
-                    if (!running)
+                    if (ended)
                     {
                         proxy.SetTablesReceived();
                         return status;
                     }
+
+                    ended = !proxy.IsRunning;
+                    if (!ended)
+                        proxy.WaitForActions(250);
                 }
             }
-            catch (RemotingException)
+            catch (Exception)
             {
                 Console.WriteLine("host ended: " + host.WaitForExit(10000));
                 return status;

@@ -228,7 +228,7 @@ static void run_line(User *u, char *line, Text *tables)
         text_add_escaped(tables, name, strlen(name));
         text_add(tables, "\">", 2);
         for (char *v = strtok_r(NULL, " ", &rest); v; v = strtok_r(NULL, " ", &rest))
-            text_addf(tables, "<V>%g</V>", atof(v));
+            text_addf(tables, "<V>%.15g</V>", atof(v));
         text_add(tables, "</TABLE>", 8);
     }
 }
@@ -421,7 +421,7 @@ static char *calculate_table(const char *table)
     Text t = {0};
     text_add(&t, "<TABLE NAME=\"", 13);
     text_add(&t, name, (size_t)(name_end - name));
-    text_addf(&t, "\" COUNT=\"%d\" SUM=\"%g\" MEAN=\"%g\" MIN=\"%g\" MAX=\"%g\"/>",
+    text_addf(&t, "\" COUNT=\"%d\" SUM=\"%.15g\" MEAN=\"%.15g\" MIN=\"%.15g\" MAX=\"%.15g\"/>",
               count, sum, count ? sum / count : 0, min, max);
     return t.data;
 }

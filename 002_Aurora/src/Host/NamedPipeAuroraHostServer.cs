@@ -409,6 +409,8 @@ namespace Aurora.Host
 
                     if (_executeCommandSeen && _proxy.ExecutionCompleted)
                     {
+                        // Read again: a job that ended during this pass set its status after the first read.
+                        status = _proxy.Status;
                         // Sent once per completion, or again if the status changes while still
                         // completed; leaving the completed state re-arms it for the next run.
                         if (!completionReported || status != lastReportedStatus)
