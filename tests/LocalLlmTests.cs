@@ -81,8 +81,12 @@ namespace Aurora.Tests
                 Assert.Contains("\"serverRunning\":true,\"version\":\"0.0.0-standin\"", after[1]);
                 Assert.Contains("\"model\":\"qwen2.5\",\"modelAvailable\":true", after[1]);
 
+                // An installer that fills its standard error pipe before it writes its output.
                 string executable = Path.Combine(environment["XDG_DATA_HOME"], "Programs", "Ollama", "ollama");
                 File.Delete(executable);
+                string installer = Path.Combine(environment["HOME"], "install.sh");
+                File.WriteAllText(installer, "head -c 204800 /dev/zero | tr '\\0' '#' >&2\nprintf '#!/bin/sh\\n' > \"$OLLAMA_INSTALL_DIR/ollama\"\nchmod +x \"$OLLAMA_INSTALL_DIR/ollama\"\necho installed\n");
+                environment["AURORA_OLLAMA_INSTALLER_URL"] = new System.Uri(installer).AbsoluteUri;
                 Assert.Contains("\"installed\":true,\"executable\":\"" + executable + "\",\"exitCode\":0", Call(environment, "installOllama")[1]);
             }
             finally

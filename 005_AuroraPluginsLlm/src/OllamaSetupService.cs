@@ -5,6 +5,7 @@ using System.IO;
 using System.Net;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Web.Script.Serialization;
 
 namespace Aurora.Plugins.Llm
@@ -71,7 +72,9 @@ namespace Aurora.Plugins.Llm
         start.EnvironmentVariables["OLLAMA_INSTALL_DIR"] = GetDefaultInstallDirectory();
         using (Process process = Process.Start(start))
         {
-          string output = process.StandardOutput.ReadToEnd() + process.StandardError.ReadToEnd();
+          // Standard error is read alongside, so that neither full pipe holds up the installer.
+          Task<string> error = process.StandardError.ReadToEndAsync();
+          string output = process.StandardOutput.ReadToEnd() + error.Result;
           process.WaitForExit();
           string executable = FindOllama();
           return _serializer.Serialize(new Dictionary<string, object>
@@ -212,10 +215,13 @@ namespace Aurora.Plugins.Llm
       }
 
       Uri endpoint = new Uri(settings.Endpoint);
-      // The server's output is redirected, so it does not hold the caller's output open.
+      // The server's output is redirected, so it does not hold the caller's output open, and is
+      // read and dropped as it comes, so that a full pipe does not hold up the server.
       ProcessStartInfo start = new ProcessStartInfo(executable, "serve") { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true };
       start.EnvironmentVariables["OLLAMA_HOST"] = endpoint.Host + ":" + endpoint.Port;
-      Process.Start(start);
+      Process server = Process.Start(start);
+      server.BeginOutputReadLine();
+      server.BeginErrorReadLine();
       string version = null;
       for (int attempt = 0; attempt < 60 && version == null; attempt++)
       {

@@ -201,18 +201,24 @@ namespace LlmServer
         private static readonly Regex AnswerLine = new Regex(@"^\s*(?<code>\d+)\s*[:=.)-]?\s*(?<label>.*)$");
         private static readonly Regex MissingLabel = new Regex(@"know|hard to say|refus|not applicable|n/?a\b|no answer|trudno|nie wiem|odmowa|nie dotyczy|weiß nicht", RegexOptions.IgnoreCase);
 
-        /// <summary>Finds the run of scale codes; the other codes, and codes labelled as missing answers, are excluded.</summary>
+        /// <summary>
+        /// Finds the run of scale codes; the other codes, and codes labelled as missing answers, are
+        /// excluded. A block whose question line is marked *MULTI is multiple choice, never a scale.
+        /// </summary>
         private static Dictionary<string, object> Classify(string block)
         {
             var answers = new SortedDictionary<int, string>();
-            bool recommend = false;
+            bool recommend = false, multi = false;
             foreach (string line in block.Split('\n'))
             {
                 Match match = AnswerLine.Match(line);
                 if (match.Success)
                     answers[int.Parse(match.Groups["code"].Value, CultureInfo.InvariantCulture)] = match.Groups["label"].Value.Trim();
                 else
+                {
                     recommend |= line.IndexOf("recommend", StringComparison.OrdinalIgnoreCase) >= 0 || line.IndexOf("polecił", StringComparison.OrdinalIgnoreCase) >= 0;
+                    multi |= line.IndexOf("*MULTI", StringComparison.OrdinalIgnoreCase) >= 0;
+                }
             }
 
             var points = answers.Where(a => !MissingLabel.IsMatch(a.Value)).Select(a => a.Key).ToList();
@@ -222,17 +228,20 @@ namespace LlmServer
             var excluded = answers.Keys.Where(code => code < first || code >= first + run).ToList();
 
             string type = "none";
-            if (first == 0 && run == 11 || first == 1 && run == 11 && recommend) type = "nps";
-            else if (first == 1 && (run == 4 || run == 5 || run == 7)) type = "scale_" + run;
-            else if (first == 1 && run == 10) type = recommend ? "nps" : "scale_10";
+            if (!multi)
+            {
+                if (first == 0 && run == 11 || first == 1 && run == 11 && recommend) type = "nps";
+                else if (first == 1 && (run == 4 || run == 5 || run == 7)) type = "scale_" + run;
+                else if (first == 1 && run == 10) type = recommend ? "nps" : "scale_10";
+            }
 
             return new Dictionary<string, object>
             {
                 ["scale_type"] = type,
                 ["exclude_codes"] = type == "none" ? new List<int>() : excluded,
                 ["confidence"] = type == "none" ? 0.5 : excluded.All(code => MissingLabel.IsMatch(answers[code])) ? 0.9 : 0.6,
-                ["reason"] = type == "none"
-                    ? "codes do not form an ordered 4, 5, 7, 10 or 11 point run"
+                ["reason"] = multi ? "a *MULTI block is multiple choice"
+                    : type == "none" ? "codes do not form an ordered 4, 5, 7, 10 or 11 point run"
                     : string.Format(CultureInfo.InvariantCulture, "codes {0}-{1} form the scale", first, first + run - 1)
             };
         }
