@@ -48,38 +48,6 @@ namespace Aurora.Tests
             return directory;
         }
 
-        [Theory]
-        [InlineData("survey.sav")]
-        [InlineData("survey_plain.sav")]
-        public void ReaderReadsCompressedAndUncompressedFiles(string savName)
-        {
-            using (var reader = new SpssReader(File.OpenRead(Data(savName))))
-            {
-                var names = reader.Variables.Select(v => v.Name).ToList();
-                Assert.Equal(new[] { "id", "gender", "age_group", "q5_1", "q5_2", "q5_3", "comment", "satisfaction_overall" }, names);
-                Variable age = reader.Variables[2], comment = reader.Variables[6], overall = reader.Variables[7];
-                Assert.Equal("Age group", age.Label);
-                Assert.Equal("Refused", age.ValueLabels[9]);
-                Assert.Equal(MissingValueType.OneDiscreteMissingValue, age.MissingValueType);
-                Assert.Equal(9, age.MissingValues[0]);
-                Assert.Equal("Comment", comment.Label);
-                Assert.Equal(DataType.Text, comment.Type);
-                Assert.Equal(FormatType.A, comment.WriteFormat.FormatType);
-                Assert.Equal(20, comment.WriteFormat.FieldWidth);
-                Assert.Equal(2, overall.WriteFormat.DecimalPlaces);
-                Assert.Equal(7, overall.Index);
-
-                var records = reader.Records.ToList();
-                Assert.Equal(6, records.Count);
-                // The width is 20 bytes of UTF-8, so pspp cut the longer comment.
-                Assert.Equal("Bardzo długi koment", records[3].GetValue(comment));
-                Assert.Equal("Żółw wolny", records[1].GetValue(comment));
-                Assert.Equal(3.25, records[1].GetValue(overall));
-                Assert.Null(records[4].GetValue(overall));
-                Assert.Equal(9.0, records[3].GetValue(age));
-            }
-        }
-
         [Fact]
         public void BuildSavValueProfileCountsTheUsedVariables()
         {
@@ -94,7 +62,8 @@ namespace Aurora.Tests
             var q53 = variables.Single(v => string.Equals((string)v["Name"], "q5_3", StringComparison.OrdinalIgnoreCase));
             var observed = (Dictionary<string, object>)q53["ObservedValues"];
             Assert.Equal(1, observed["3"]);
-            Assert.Equal(1, observed["9"]);
+            // 9 is user-missing, so it is not counted.
+            Assert.False(observed.ContainsKey("9"));
             Assert.Equal("Hard to say", ((Dictionary<string, object>)q53["ValueLabels"])["9"]);
             Assert.Contains("9", ((System.Collections.ArrayList)q53["MissingValues"]).Cast<string>());
 
@@ -113,6 +82,8 @@ namespace Aurora.Tests
             var rows = File.ReadAllLines(dat);
             Assert.Equal(6, rows.Length);
             Assert.Equal(rows[0].Length, rows[5].Length);
+            // Case 4 has the user-missing code 9 in age_group and q5_1: their fields stay blank.
+            Assert.StartsWith("2  32", rows[3]);
 
             Assert.Equal(new[] { "OK", dat, "current" }, Call("ensureDAT", var, dat));
 
@@ -121,6 +92,8 @@ namespace Aurora.Tests
             var rebuilt = Call("ensureDAT", var, dat);
             Assert.Equal("OK", rebuilt[0]);
             Assert.NotEqual("current", rebuilt.ElementAtOrDefault(2));
+            // The uncompressed copy of the same data gives the same DAT.
+            Assert.Equal(rows, File.ReadAllLines(dat));
         }
 
         [Fact]

@@ -1,8 +1,9 @@
 // Replacement for the SpssLib package (not served here): reads SPSS system files (.sav) as the
 // system file format's public description lays them out, with only the members the SPSS connector
 // calls. Handled: the file header, variable records with long-string continuations, value labels,
-// missing values, the long variable name and character encoding extension records, and data both
-// uncompressed and bytecode-compressed.
+// missing values (user-missing values are read as missing), the long variable name, very long
+// string and character encoding extension records, and data both uncompressed and
+// bytecode-compressed.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -26,6 +27,7 @@ namespace SpssLib.DataReader
         private Encoding _encoding = Encoding.UTF8;
         private bool _encodingGiven;
         private byte[] _longNames;
+        private byte[] _veryLongStrings;
         private int _compression;
         private double _bias;
         private int _caseCount;
@@ -114,6 +116,7 @@ namespace SpssLib.DataReader
                         _reader.ReadInt32();
                         // Names and labels are decoded once the encoding is known.
                         ApplyLongNames();
+                        JoinVeryLongStrings(rawNames, rawLabels);
                         for (int i = 0; i < _variables.Count; i++)
                         {
                             if (_variables[i].Name == null)
@@ -158,6 +161,7 @@ namespace SpssLib.DataReader
                 Index = _variables.Count,
                 Type = type == 0 ? DataType.Numeric : DataType.Text,
                 TextWidth = type,
+                Width = type,
                 WriteFormat = new OutputFormat((FormatType)((write >> 16) & 0xFF), (write >> 8) & 0xFF, write & 0xFF),
                 MissingValueType = (MissingValueType)missingCount,
                 ShortName = Encoding.ASCII.GetString(name).TrimEnd()
@@ -206,6 +210,10 @@ namespace SpssLib.DataReader
             {
                 _longNames = data;
             }
+            else if (subtype == 14)
+            {
+                _veryLongStrings = data;
+            }
         }
 
         /// <summary>"SHORT=Long name" pairs separated by tabs.</summary>
@@ -223,6 +231,36 @@ namespace SpssLib.DataReader
                     if (variable != null)
                         variable.Name = pair.Substring(equals + 1);
                 }
+            }
+        }
+
+        /// <summary>
+        /// "SHORT=00300" pairs, each ended by a NUL and a tab: a string wider than 255 bytes is stored
+        /// as segments, the named variable and those that follow it, one for every 252 bytes of its
+        /// width. The later segments leave the variable list and their text joins the first's.
+        /// </summary>
+        private void JoinVeryLongStrings(List<byte[]> rawNames, List<byte[]> rawLabels)
+        {
+            if (_veryLongStrings == null)
+                return;
+
+            foreach (string pair in Encoding.ASCII.GetString(_veryLongStrings).Split(new[] { '\0', '\t' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                int equals = pair.IndexOf('=');
+                Variable variable = equals <= 0 ? null : _variables.FirstOrDefault(v => v.ShortName == pair.Substring(0, equals));
+                if (variable == null)
+                    continue;
+                int width = int.Parse(pair.Substring(equals + 1), System.Globalization.CultureInfo.InvariantCulture);
+                int segments = (width + 251) / 252;
+                for (int i = 1; i < segments; i++)
+                    _variables[variable.Index + i].Owner = variable;
+                _variables.RemoveRange(variable.Index + 1, segments - 1);
+                rawNames.RemoveRange(variable.Index + 1, segments - 1);
+                rawLabels.RemoveRange(variable.Index + 1, segments - 1);
+                variable.Width = width;
+                variable.WriteFormat = new OutputFormat(FormatType.A, width, 0);
+                for (int i = 0; i < _variables.Count; i++)
+                    _variables[i].Index = i;
             }
         }
 
@@ -263,20 +301,40 @@ namespace SpssLib.DataReader
                     if (variable.Type == DataType.Numeric)
                     {
                         double value = BitConverter.ToDouble(first, 0);
-                        values[variable.Index] = value == SystemMissing ? (object)null : value;
+                        values[variable.Index] = value == SystemMissing || IsUserMissing(variable, value) ? (object)null : value;
                         element++;
                         continue;
                     }
 
+                    // A segment of a very long string adds its bytes to the first segment's.
                     int chunks = (variable.TextWidth + 7) / 8;
-                    var text = new List<byte>(first);
+                    var segment = new List<byte>(first);
                     for (int i = 1; i < chunks; i++)
-                        text.AddRange(reader());
-                    values[variable.Index] = Decode(text.Take(variable.TextWidth).ToArray()).TrimEnd(' ', '\0');
+                        segment.AddRange(reader());
+                    Variable owner = variable.Owner ?? variable;
+                    var text = values[owner.Index] as List<byte> ?? new List<byte>();
+                    text.AddRange(segment.Take(variable.TextWidth));
+                    values[owner.Index] = text;
                     element += chunks;
                 }
 
+                foreach (Variable variable in _variables.Where(v => v.Type == DataType.Text))
+                    values[variable.Index] = Decode(((List<byte>)values[variable.Index]).Take(variable.Width).ToArray()).TrimEnd(' ', '\0');
                 _records.Add(new Record(values));
+            }
+        }
+
+        private static bool IsUserMissing(Variable variable, double value)
+        {
+            double[] missing = variable.MissingValues;
+            switch (variable.MissingValueType)
+            {
+                case MissingValueType.Range:
+                    return value >= missing[0] && value <= missing[1];
+                case MissingValueType.RangeAndDiscrete:
+                    return value >= missing[0] && value <= missing[1] || value == missing[2];
+                default:
+                    return Array.IndexOf(missing, value, 0, (int)variable.MissingValueType) >= 0;
             }
         }
 

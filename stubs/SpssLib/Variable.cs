@@ -65,7 +65,14 @@ namespace SpssLib.SpssDataset
         /// <summary>The position among the file's variables, from 0.</summary>
         public int Index { get; internal set; }
 
+        /// <summary>The width of this variable record's string, for a very long string that of its first segment.</summary>
         internal int TextWidth { get; set; }
+
+        /// <summary>The string's whole width in bytes.</summary>
+        internal int Width { get; set; }
+
+        /// <summary>For a later segment of a very long string, the variable that its text belongs to.</summary>
+        internal Variable Owner { get; set; }
 
         internal string ShortName { get; set; }
     }
@@ -79,7 +86,7 @@ namespace SpssLib.SpssDataset
             _values = values;
         }
 
-        /// <summary>A double for a numeric value, null for system-missing, a string for text.</summary>
+        /// <summary>A double for a numeric value, null for a system- or user-missing one, a string for text.</summary>
         public object GetValue(Variable variable)
         {
             return _values[variable.Index];

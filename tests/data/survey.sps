@@ -8,7 +8,7 @@ BEGIN DATA.
 3 1 3 2 2 1 "" 1
 4 2 9 9 3 2 "Bardzo długi komentarz" 2.5
 5 1 2 1 1 9 "ok" .
-6 2 1 3 3 3 "" 5
+6 2 1 3 9 3 "" 5
 END DATA.
 VARIABLE LABELS id 'Respondent id' gender 'Gender' age_group 'Age group'
   q5_1 'Satisfaction: price' q5_2 'Satisfaction: quality' q5_3 'Satisfaction: service'.
