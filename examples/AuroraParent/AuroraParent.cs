@@ -149,8 +149,10 @@ namespace AuroraParent
                         var progress = AuroraPipeMessageSerializer.DeserializePayload<AuroraHostProgressEvent>(message.PayloadJson);
                         Console.WriteLine("progress: {0} {1}/{2}", progress.ProgressStage, progress.ProgressPosition, progress.ProgressEnd);
                         if (!progress.IsRunning && !tablesReceived)
+                        {
                             send(AuroraPipeMessageKind.Command, AuroraPipeMessageType.SetTablesReceived, null, null);
-                        tablesReceived |= !progress.IsRunning;
+                            tablesReceived = true;
+                        }
                         break;
                     case AuroraPipeMessageType.LogsAvailable:
                         // The host lists the newest line first.

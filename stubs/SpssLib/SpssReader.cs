@@ -284,6 +284,7 @@ namespace SpssLib.DataReader
         private void ReadData()
         {
             var reader = _compression == 1 ? new Func<byte[]>(new CompressedElements(_reader, _bias).Next) : ReadRawElement;
+            var textVariables = _variables.Where(v => v.Type == DataType.Text).ToList();
             for (int row = 0; _caseCount < 0 || row < _caseCount; row++)
             {
                 var values = new object[_variables.Count];
@@ -318,7 +319,7 @@ namespace SpssLib.DataReader
                     element += chunks;
                 }
 
-                foreach (Variable variable in _variables.Where(v => v.Type == DataType.Text))
+                foreach (Variable variable in textVariables)
                     values[variable.Index] = Decode(((List<byte>)values[variable.Index]).Take(variable.Width).ToArray()).TrimEnd(' ', '\0');
                 _records.Add(new Record(values));
             }
